@@ -9,7 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using SimHub.Logging;
+using static SimHub.Logging;
 using SimHub.Plugins;
 using Valsarix.Updater;
 
@@ -85,7 +85,7 @@ namespace QuareDex.DisplayDash {
       check.Click += async (s, ev) =>
       {
         banner.Reset();
-        await banner.CheckAsync(false);
+        await banner.CheckAsync(true);
       };
 
       var ver = new TextBlock { Text = "VALSARIX DisplayDash v1.1",

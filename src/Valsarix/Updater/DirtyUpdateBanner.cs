@@ -124,6 +124,16 @@ namespace Valsarix.Updater {
         }
         private void Hide() { Visibility = Visibility.Collapsed; }
         /// <summary>
+        /// Puts the bar back as a new one is: hidden, title in its first colour, status empty.
+        /// Does nothing while an update runs.
+        /// </summary>
+        public void Reset() {
+            if (busy) return;
+            Hide();
+            title.Foreground = Brushes.White;
+            Say("");
+        }
+        /// <summary>
         /// Empty text hides the status line; a null colour falls back to the default grey.
         /// </summary>
         private void Say(string text, Brush fg = null) { status.Text = text; status.Foreground = fg ?? B("#BBBBBB"); status.Visibility = string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible; }
@@ -178,7 +188,7 @@ namespace Valsarix.Updater {
                 // Only "simple" and "archive-hub" are matched here; every other Type, including
                 // empty, takes the InstallAppAsync path.
                 if (info.Type == "simple") {
-                    string file = await DirtyUpdate.DownloadAsync(info.Download, info.FileName, progress);
+                    string file = await DirtyUpdate.DownloadAsync(info.Url, info.FileName, progress);
                     msg = Installer != null ? Installer(info, file) : DirtyUpdate.InstallApp(info, file, null);   // also relaunches a Hub/PADDOCK build
                 } else if (info.Type == "archive-hub") {
                     string dest = await DirtyUpdate.InstallHubAsync(info, progress);

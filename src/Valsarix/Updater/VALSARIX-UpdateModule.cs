@@ -29,6 +29,8 @@ namespace Valsarix.Updater
         /// This is not a data member, so it is parsed again on every read and never serialized.
         /// </summary>
         public Version Parsed { get { return DirtyUpdate.ParseVersion(Version); } }
+        /// <summary>The file name at the end of Url, which a download is saved under.</summary>
+        public string FileName { get { return System.IO.Path.GetFileName(new Uri(Url).LocalPath); } }
     }
 
     [DataContract]
