@@ -203,10 +203,16 @@ namespace Valsarix.Updater {
             string dest = Path.Combine(folder, Path.GetFileName(file));
             MoveAside(dest);
             File.Copy(file, dest);
-            if (string.IsNullOrEmpty(info.Exe)) return "v" + info.Version + " installed to:  " + folder;
+            string exe = Launch(info, folder);
+            return exe == "" ? "v" + info.Version + " installed to:  " + folder : "v" + info.Version + " installed, app restarted:  " + exe;
+        }
+
+        /// <summary>Starts info.Exe from folder when set; returns its path, else "".</summary>
+        private static string Launch(UpdateInfo info, string folder) {
+            if (string.IsNullOrEmpty(info.Exe)) return "";
             string exe = Path.Combine(folder, info.Exe);
             Process.Start(exe);
-            return "v" + info.Version + " installed, app restarted:  " + exe;
+            return exe;
         }
 
         /// <summary>
@@ -217,10 +223,7 @@ namespace Valsarix.Updater {
             string zip = await DownloadAsync(info.Url, info.FileName, progress);
             folder = folder ?? DefaultAppRoot(info.Type);
             Unpack(zip, e => Path.Combine(folder, e.FullName));
-            if (string.IsNullOrEmpty(info.Exe)) return "";
-            string exe = Path.Combine(folder, info.Exe);
-            Process.Start(exe);
-            return exe;
+            return Launch(info, folder);
         }
 
         /// <summary>"archive-hub": downloads the zip into DefaultAppRoot(info.Type)/Updates/Local, where the Hub picks it up; returns that folder.</summary>
