@@ -153,15 +153,17 @@ namespace Valsarix.Updater {
                 title.Text = "Update available: " + toolName + " v" + info.Version + "   (you have v" + current + ")";
                 notes.Text = info.Notes;
                 whatsNew.Visibility = string.IsNullOrWhiteSpace(info.Notes) ? Visibility.Collapsed : Visibility.Visible;
-                // A finished DoUpdate leaves the button disabled, so a later check must enable it
-                // again.
-                update.Visibility = skip.Visibility = Visibility.Visible; update.IsEnabled = true;
+                // A finished or failed DoUpdate can leave the buttons disabled and the title red, so
+                // a later check puts both back.
+                update.Visibility = skip.Visibility = Visibility.Visible; update.IsEnabled = skip.IsEnabled = true;
+                title.Foreground = Brushes.White;
                 Say("");
                 Visibility = Visibility.Visible;
             } else if (manual) {
                 // Nothing newer (or can't say): report it right here - no window, no popup.
                 info = r.Info;
                 // Every result except Failed is reported as up to date.
+                title.Foreground = Brushes.White;
                 title.Text = (r.Result == DirtyUpdate.Result.Failed) ? "Couldn't check for updates" : ("You're up to date – " + toolName + " v" + current);
                 notes.Visibility = Visibility.Collapsed;
                 whatsNew.Visibility = update.Visibility = skip.Visibility = Visibility.Collapsed;
@@ -200,6 +202,7 @@ namespace Valsarix.Updater {
                     msg = (exe != "") ? ("v" + info.Version + " installed, app restarted:  " + exe) : ("v" + info.Version + " installed to:  " + DirtyUpdate.DefaultAppRoot(info.Type));
                 }
                 title.Text = "Updated to " + toolName + " v" + info.Version;
+                title.Foreground = Brushes.White;
                 bar.Visibility = Visibility.Collapsed;
                 whatsNew.Visibility = update.Visibility = skip.Visibility = Visibility.Collapsed;
                 // For plugin types, and for an empty Type, this message is replaced just below
@@ -223,7 +226,7 @@ namespace Valsarix.Updater {
                 // old Hub build doesn't know yet) - show it, not just the wrapper
                 Exception e = ex.InnerException != null ? ex.InnerException : ex;
                 Say("The new version didn't start. Please install it from the VALSARIX Changelog page.\nDetails: " + e.Message, B("#E08060"));
-                update.IsEnabled = true;   // retry is possible
+                update.IsEnabled = skip.IsEnabled = true;   // retry or skip is possible
             } finally {
                 // Runs on every path, so a failed install doesn't block later checks or retries.
                 busy = false;
