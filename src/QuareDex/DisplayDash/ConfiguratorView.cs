@@ -52,11 +52,11 @@ namespace QuareDex.DisplayDash {
       // It is added after the status text, so it sits on top of it in the same grid cell.
       holder.Children.Add(web);
 
-      banner = new DirtyUpdateBanner("displaydash", "DisplayDash");
+      banner = new DirtyUpdateBanner(DisplayDashPlugin.UpdateId, "DisplayDash");
       banner.CurrentVersion = () => DisplayDashPlugin.RunningVersion;
       banner.Installer = (info, zip) => {
         DirtyUpdate.InstallSimHubPack(zip, DisplayDashPlugin.SimHubDir, DisplayDashPlugin.ExtrasDir,
-                                      "VALSARIX-DisplayDash-settings.json");
+                                      DisplayDashPlugin.SettingsFileName);
         // A case-insensitive mention of "LED profile" anywhere in the notes adds the re-import
         // instruction. Null notes count as none.
         bool newLeds = (info.Notes ?? "").IndexOf("LED profile",
@@ -88,7 +88,7 @@ namespace QuareDex.DisplayDash {
         await banner.CheckAsync(true);
       };
 
-      var ver = new TextBlock { Text = "VALSARIX DisplayDash v1.1",
+      var ver = new TextBlock { Text = "VALSARIX DisplayDash " + DisplayDashPlugin.Version,
         FontSize = 12,
         VerticalAlignment = System.Windows.VerticalAlignment.Center,
         Foreground = new SolidColorBrush(Color.FromRgb(95, 122, 138)),
