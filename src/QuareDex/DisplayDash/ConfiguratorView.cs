@@ -80,7 +80,7 @@ namespace QuareDex.DisplayDash {
         Background = new SolidColorBrush(Color.FromRgb(20, 26, 34)),
         Foreground = new SolidColorBrush(Color.FromRgb(200, 210, 220)),
         BorderBrush = new SolidColorBrush(Color.FromRgb(42, 52, 64)),
-        HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+        HorizontalAlignment = HorizontalAlignment.Right,
         Margin = new Thickness(14, 8, 14, 0) };
       check.Click += async (s, ev) =>
       {
@@ -90,7 +90,7 @@ namespace QuareDex.DisplayDash {
 
       var ver = new TextBlock { Text = "VALSARIX DisplayDash " + DisplayDashPlugin.Version,
         FontSize = 12,
-        VerticalAlignment = System.Windows.VerticalAlignment.Center,
+        VerticalAlignment = VerticalAlignment.Center,
         Foreground = new SolidColorBrush(Color.FromRgb(95, 122, 138)),
         Margin = new Thickness(14, 8, 0, 0) };
 
@@ -259,7 +259,7 @@ namespace QuareDex.DisplayDash {
         Directory.CreateDirectory(root);
 
         // With a null browser folder, the installed runtime is used.
-        var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, root, null);
+        var env = await CoreWebView2Environment.CreateAsync(null, root, null);
         await web.EnsureCoreWebView2Async(env);
 
         web.DefaultBackgroundColor = System.Drawing.Color.FromArgb(255, 5, 7, 12);

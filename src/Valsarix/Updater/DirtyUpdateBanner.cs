@@ -210,7 +210,7 @@ namespace Valsarix.Updater {
                 Say(msg, B("#7CCF7C"));
                 // plugin updates need a SimHub restart - say so right here
                 if (info.Type == "" || info.Type == "plugin-simhub" || info.Type == "plugin-dsu") Say(msg + "    Restart SimHub to use it.", B("#7CCF7C"));
-            } catch (System.UnauthorizedAccessException) {
+            } catch (UnauthorizedAccessException) {
                 // Program Files etc. when the app was NOT started as admin.
                 title.Text = "No permission for this folder";
                 title.Foreground = B("#E03030");
