@@ -380,15 +380,15 @@ namespace QuareDex.DisplayDash
 
         private static ImageSource MakeIcon()
         {
-            var gdip = new DrawingGroup();
+            var drawing = new DrawingGroup();
             var orange = new SolidColorBrush(Color.FromRgb(0xFF, 0x9F, 0x43));
             var dim = new SolidColorBrush(Color.FromRgb(0xE8, 0xEE, 0xF3));
-            gdip.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Rect(0, 0, 24, 24))));
+            drawing.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Rect(0, 0, 24, 24))));
             for (int row = 0; row < 3; row++)
                 for (int col = 0; col < 3; col++)
-                    gdip.Children.Add(new GeometryDrawing(row == 0 && col == 0 ? orange : dim, null,
+                    drawing.Children.Add(new GeometryDrawing(row == 0 && col == 0 ? orange : dim, null,
                         new EllipseGeometry(new Point(5 + col * 7, 5 + row * 7), 2.6, 2.6)));
-            var img = new DrawingImage(gdip);
+            var img = new DrawingImage(drawing);
             // Frozen, so WPF can share the image across threads. PictureIcon builds a new one on
             // every read.
             img.Freeze();
