@@ -14,7 +14,7 @@ using System.Windows.Media;
 //     banner.CheckAsync(false);   // automatic, quiet check
 //
 // Needs DirtyUpdate.cs beside it. Everything local (download + install) runs
-// automatically with a progress bar. Called off any window style works - it is
+// automatically with a progress bar. It works in any window style - it is
 // a plain Border, not a Window.
 
 namespace Valsarix.Updater {
